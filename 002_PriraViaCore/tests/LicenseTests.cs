@@ -1,0 +1,132 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using PriraVia.Core.Licensing;
+
+namespace PriraVia.Core.Tests;
+
+/// <summary>
+/// Keys here are signed with a pair the test makes for itself; the project's embedded key is only
+/// ever shown refusing.
+/// </summary>
+public sealed class LicenseTests : IDisposable
+{
+    private static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
+    private readonly ECDsa _signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private readonly string _dir = Directory.CreateTempSubdirectory("priravia-lic-").FullName;
+    private DateTimeOffset _clock = Now;
+
+    private LicenseVerifier Verifier() => new(_signer.ExportSubjectPublicKeyInfo(), () => _clock);
+
+    private string Key(string ext, LicensePlan plan = LicensePlan.OneTime, DateTimeOffset? expires = null)
+    {
+        var payload = JsonSerializer.SerializeToUtf8Bytes(
+            new LicenseToken("L-1", ext, plan, "buyer@example.com", Now.AddDays(-1), expires), LicenseJson.Options);
+        return LicenseJson.Prefix + LicenseJson.B64(payload) + "." + LicenseJson.B64(_signer.SignData(payload, HashAlgorithmName.SHA256));
+    }
+
+    public void Dispose()
+    {
+        _signer.Dispose();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public void GenuineKeyActivatesAndIsRememberedByANewService()
+    {
+        var store = Path.Combine(_dir, "licenses.json");
+        Assert.Equal(LicenseStatus.Missing, new LicenseService(Verifier(), store).Check("pdf-tools").Status);
+
+        Assert.True(new LicenseService(Verifier(), store).Activate("pdf-tools", "  " + Key("pdf-tools") + "\n").IsValid);
+
+        var again = new LicenseService(Verifier(), store);
+        Assert.True(again.Check("pdf-tools").IsValid);
+        again.Remove("pdf-tools");
+        Assert.Equal(LicenseStatus.Missing, new LicenseService(Verifier(), store).Check("pdf-tools").Status);
+    }
+
+    [Fact]
+    public void BadKeyIsRefusedAndKeepsTheStoredOne()
+    {
+        var service = new LicenseService(Verifier(), Path.Combine(_dir, "licenses.json"));
+        service.Activate("pdf-tools", Key("pdf-tools"));
+
+        var typo = service.Activate("pdf-tools", Key("pdf-tools")[..^3] + "AAA");
+
+        Assert.Equal(LicenseStatus.BadSignature, typo.Status);
+        Assert.Equal("That license key is not genuine.", LicenseService.DescribeFailure(typo.Status));
+        Assert.True(service.Check("pdf-tools").IsValid);
+    }
+
+    [Fact]
+    public void ActivateAnyUnlocksTheExtensionNamedInTheKey()
+    {
+        var service = new LicenseService(Verifier(), Path.Combine(_dir, "licenses.json"));
+
+        var (id, check) = service.ActivateAny(Key("ocr"));
+
+        Assert.Equal("ocr", id);
+        Assert.True(check.IsValid);
+        Assert.True(service.Check("ocr").IsValid);
+        var (none, refused) = service.ActivateAny("nonsense");
+        Assert.Null(none);
+        Assert.Equal(LicenseStatus.Malformed, refused.Status);
+    }
+
+    [Fact]
+    public void WrongExtensionIsReportedBeforeExpiry()
+    {
+        var check = Verifier().Verify(Key("ocr", LicensePlan.OneTime, Now.AddDays(-30)), "pdf-tools");
+
+        Assert.Equal(LicenseStatus.WrongExtension, check.Status);
+        Assert.Equal("ocr", check.Token!.Ext);
+    }
+
+    [Fact]
+    public void SubscriptionsGetGraceAndOneTimeExpiryDoesNot()
+    {
+        var expires = Now.AddDays(-2);
+        var verifier = Verifier();
+
+        Assert.True(verifier.Verify(Key("ocr", LicensePlan.Subscription, expires), "ocr").IsValid);
+        Assert.Equal(LicenseStatus.Expired, verifier.Verify(Key("ocr", LicensePlan.OneTime, expires), "ocr").Status);
+        Assert.Equal(LicenseStatus.Expired, verifier.Verify(Key("ocr", LicensePlan.Pass, expires), "ocr").Status);
+
+        _clock = expires + verifier.SubscriptionGrace;
+        Assert.True(verifier.Verify(Key("ocr", LicensePlan.Subscription, expires), "ocr").IsValid);
+        _clock += TimeSpan.FromSeconds(1);
+        Assert.Equal(LicenseStatus.Expired, verifier.Verify(Key("ocr", LicensePlan.Subscription, expires), "ocr").Status);
+    }
+
+    [Fact]
+    public void MalformedKeysAreToldApartFromBadSignatures()
+    {
+        var verifier = Verifier();
+        var key = Key("ocr");
+
+        Assert.Equal(LicenseStatus.Missing, verifier.Verify("  ", "ocr").Status);
+        Assert.Equal(LicenseStatus.Malformed, verifier.Verify("OTHER1." + key[LicenseJson.Prefix.Length..], "ocr").Status);
+        Assert.Equal(LicenseStatus.Malformed, verifier.Verify(key + ".extra", "ocr").Status);
+        Assert.Equal(LicenseStatus.Malformed, verifier.Verify(LicenseJson.Prefix + "a.b", "ocr").Status);
+        // A well-formed key signed by someone else.
+        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Equal(LicenseStatus.BadSignature,
+            new LicenseVerifier(other.ExportSubjectPublicKeyInfo()).Verify(key, "ocr").Status);
+    }
+
+    [Fact]
+    public void SignedPayloadThatIsNotATokenIsMalformed()
+    {
+        var payload = "[1,2]"u8.ToArray();
+        var key = LicenseJson.Prefix + LicenseJson.B64(payload) + "." + LicenseJson.B64(_signer.SignData(payload, HashAlgorithmName.SHA256));
+
+        Assert.Equal(LicenseStatus.Malformed, Verifier().Verify(key, "ocr").Status);
+    }
+
+    [Fact]
+    public void EmbeddedStandInKeyRefusesEveryKey()
+    {
+        using var verifier = LicenseVerifier.FromEmbeddedPublicKey();
+
+        Assert.Equal(LicenseStatus.BadSignature, verifier.Verify(Key("ocr"), "ocr").Status);
+    }
+}
