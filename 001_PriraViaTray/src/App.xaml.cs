@@ -244,7 +244,7 @@ public partial class App : Application
         });
 
         // Other results, such as a cancelled purchase, end without any message.
-        if (result == EnableResult.Missing)
+        if (result == EnableResult.StartFailed)
             MessageBox.Show("The extension could not be started. Check that its files are intact.",
                 "PriraVia", MessageBoxButton.OK, MessageBoxImage.Warning);
     }

@@ -126,7 +126,7 @@ public partial class MainWindow : FluentWindow
                 {
                     status = isPass ? "Off · 30-day pass ended" : "Off · license expired";
                 }
-                else if (trial.Status == TrialStatus.Ended)
+                else if (trial.Status == TrialStatus.Expired)
                 {
                     status = "Off · trial ended, license required";
                 }

@@ -29,7 +29,7 @@ public partial class PurchaseWindow : Wpf.Ui.Controls.FluentWindow
             TrialPanel.Visibility = Visibility.Visible;
             TrialButton.Content = $"Start {manifest.TrialDays}-day free trial";
         }
-        else if (trial.Status == TrialStatus.Ended)
+        else if (trial.Status == TrialStatus.Expired)
         {
             DescText.Text =
                 $"Your {manifest.TrialDays}-day free trial of {manifest.Name} has ended. " +
