@@ -1,28 +1,19 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using PriraVia.Core.Licensing;
 
 namespace PriraVia.Core.Tests;
 
-/// <summary>
-/// Keys here are signed with a pair the test makes for itself; the project's embedded key is only
-/// ever shown refusing.
-/// </summary>
 public sealed class LicenseTests : IDisposable
 {
     private static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
-    private readonly ECDsa _signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private readonly TestSigner _signer = new();
     private readonly string _dir = Directory.CreateTempSubdirectory("priravia-lic-").FullName;
     private DateTimeOffset _clock = Now;
 
-    private LicenseVerifier Verifier() => new(_signer.ExportSubjectPublicKeyInfo(), () => _clock);
+    private LicenseVerifier Verifier() => _signer.Verifier(() => _clock);
 
-    private string Key(string ext, LicensePlan plan = LicensePlan.OneTime, DateTimeOffset? expires = null)
-    {
-        var payload = JsonSerializer.SerializeToUtf8Bytes(
-            new LicenseToken("L-1", ext, plan, "buyer@example.com", Now.AddDays(-1), expires), LicenseJson.Options);
-        return LicenseJson.Prefix + LicenseJson.B64(payload) + "." + LicenseJson.B64(_signer.SignData(payload, HashAlgorithmName.SHA256));
-    }
+    private string Key(string ext, LicensePlan plan = LicensePlan.OneTime, DateTimeOffset? expires = null) =>
+        _signer.Key(ext, plan, expires);
 
     public void Dispose()
     {
@@ -116,10 +107,7 @@ public sealed class LicenseTests : IDisposable
     [Fact]
     public void SignedPayloadThatIsNotATokenIsMalformed()
     {
-        var payload = "[1,2]"u8.ToArray();
-        var key = LicenseJson.Prefix + LicenseJson.B64(payload) + "." + LicenseJson.B64(_signer.SignData(payload, HashAlgorithmName.SHA256));
-
-        Assert.Equal(LicenseStatus.Malformed, Verifier().Verify(key, "ocr").Status);
+        Assert.Equal(LicenseStatus.Malformed, Verifier().Verify(_signer.Signed("[1,2]"u8.ToArray()), "ocr").Status);
     }
 
     [Fact]
