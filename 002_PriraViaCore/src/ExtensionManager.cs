@@ -230,9 +230,10 @@ public sealed class ExtensionManager : IDisposable
             Stop(id);
     }
 
-    private InstalledExtension? Find(string id) => Extensions.FirstOrDefault(e => Same(e.Manifest.Id, id));
+    internal InstalledExtension? Find(string id) => Extensions.FirstOrDefault(e => Same(e.Manifest.Id, id));
 
-    private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    /// <summary>Extension ids match case-insensitively, like the Ext comparison in LicenseVerifier.</summary>
+    internal static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Registers the Explorer entries and, for a Background extension, starts its process. False
