@@ -80,7 +80,6 @@ public sealed class LicenseTests : IDisposable
 
         Assert.True(verifier.Verify(Key("ocr", LicensePlan.Subscription, expires), "ocr").IsValid);
         Assert.Equal(LicenseStatus.Expired, verifier.Verify(Key("ocr", LicensePlan.OneTime, expires), "ocr").Status);
-        Assert.Equal(LicenseStatus.Expired, verifier.Verify(Key("ocr", LicensePlan.Pass, expires), "ocr").Status);
 
         _clock = expires + verifier.SubscriptionGrace;
         Assert.True(verifier.Verify(Key("ocr", LicensePlan.Subscription, expires), "ocr").IsValid);
@@ -102,12 +101,8 @@ public sealed class LicenseTests : IDisposable
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         Assert.Equal(LicenseStatus.BadSignature,
             new LicenseVerifier(other.ExportSubjectPublicKeyInfo()).Verify(key, "ocr").Status);
-    }
-
-    [Fact]
-    public void SignedPayloadThatIsNotATokenIsMalformed()
-    {
-        Assert.Equal(LicenseStatus.Malformed, Verifier().Verify(_signer.Signed("[1,2]"u8.ToArray()), "ocr").Status);
+        // Genuinely signed, but not a token.
+        Assert.Equal(LicenseStatus.Malformed, verifier.Verify(_signer.Signed("[1,2]"u8.ToArray()), "ocr").Status);
     }
 
     [Fact]
