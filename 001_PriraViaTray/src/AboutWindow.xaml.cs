@@ -52,7 +52,7 @@ public partial class AboutWindow : FluentWindow
     {
         // Anything after '+' in the informational version is build metadata and is dropped, so
         // "1.4.2+abc" shows as "1.4.2".
-        var v = typeof(AboutWindow).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        var v = typeof(AboutWindow).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion?.Split('+')[0];
         // Falls back to the first three assembly version parts, then to a fixed "1.0.0" when
         // neither attribute yields a value.

@@ -179,10 +179,8 @@ public partial class App : Application
         var themeMenu = new MenuItem { Header = "Theme" };
         foreach (var mode in Enum.GetValues<AppThemeMode>())
         {
-            // Each click handler captures its own copy of the loop value.
-            var m = mode;
-            var item = new MenuItem { Header = m.ToString(), IsChecked = ThemeService.Mode == m };
-            item.Click += (_, _) => ThemeService.Set(m);
+            var item = new MenuItem { Header = mode.ToString(), IsChecked = ThemeService.Mode == mode };
+            item.Click += (_, _) => ThemeService.Set(mode);
             themeMenu.Items.Add(item);
         }
         menu.Items.Add(themeMenu);

@@ -44,7 +44,7 @@ public static class ThemeService
                 // Parsing ignores case, so "dark" and "Dark" both load; a missing or unknown name
                 // keeps the Dark default.
                 if (settings is not null
-                    && System.Enum.TryParse(settings.Theme, true, out AppThemeMode mode))
+                    && Enum.TryParse(settings.Theme, true, out AppThemeMode mode))
                 {
                     Mode = mode;
                 }
